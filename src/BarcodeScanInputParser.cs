@@ -40,12 +40,12 @@ public class BarcodeScanInputParser : MonoBehaviour
 		}
 
 		var numberOfReturnlines = 0;
-		while (text.EndsWith("\n") && numberOfReturnlines < linesToAcceptFromScanner)  //Get rid of excess newlines form the barcode scanner
+		while (inputField.text.EndsWith("\n") && numberOfReturnlines < linesToAcceptFromScanner)  //Get rid of excess newlines form the barcode scanner
 		{
 			if (numberOfReturnlines == 0)
 				resetTextScroll = true;
 			numberOfReturnlines++;
-			inputField.text = text.Substring(0, text.Length - 1);
+			inputField.text = inputField.text.Substring(0, inputField.text.Length - 1);
 		}
 
 		if (resetTextScroll)

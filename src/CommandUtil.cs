@@ -73,9 +73,9 @@ public class CommandUtil
         }
 
         command = command.TrimStart(' ').TrimEnd(' ');
-        // Assumes the command starts with a quoted executable path; the exe is everything up to
-        // and including the second quote.
-        string exe = command.Substring(0, command.IndexOf("\"", 1) + 1);
+        // The exe is the quoted path at the start, up to and including the second quote, or else
+        // the first word. The quotes are taken off when starting it, as .NET keeps them in the name.
+        string exe = command.StartsWith("\"") ? command.Substring(0, command.IndexOf("\"", 1) + 1) : command.Split(' ')[0];
         // Replace removes every occurrence of the exe followed by a space, not only the leading
         // one.
         string commandWithoutExe = command.Replace(exe + " ", string.Empty);
@@ -83,11 +83,11 @@ public class CommandUtil
         // the executable.
         if (commandWithoutExe.Length > 1 && command != commandWithoutExe)
         {
-            return ExecWithArgs(exe, commandWithoutExe);
+            return ExecWithArgs(exe.Trim('"'), commandWithoutExe);
         }
         else
         {
-            return ExecWithArgs(command);
+            return ExecWithArgs(command.Trim('"'));
         }
     }
 
