@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 /// <summary>
@@ -31,9 +32,10 @@ public class WifiConnectionAttempt
 
     public async Task<List<string>> AttemptConnect()
     {
-        // The extras are quoted inside the outer shell quotes, so each value passes through as a
-        // single argument even with spaces.
-        return await AdbCommand.ExecAsync($"adb shell \"am broadcast -a {ANDROID_COMMAND} -e {ANDROID_SSID_INTENT_EXTRA} \"{EscapeShellArgument(Ssid)}\" -e {ANDROID_PASSWORD_INTENT_EXTRA} \"{EscapeShellArgument(Password)}\"\"", TargetDeviceId);
+        // The extras are quoted for the headset's shell, and the shell command goes as one quoted
+        // argument whose own quotes are escaped, so each value arrives whole even with spaces.
+        var shellCommand = $"am broadcast -a {ANDROID_COMMAND} -e {ANDROID_SSID_INTENT_EXTRA} \"{EscapeShellArgument(Ssid)}\" -e {ANDROID_PASSWORD_INTENT_EXTRA} \"{EscapeShellArgument(Password)}\"";
+        return await AdbCommand.ExecAsync($"adb shell \"{Regex.Replace(shellCommand, "(\\\\*)\"", "$1$1\\\"")}\"", TargetDeviceId);
     }
 
     private static string EscapeShellArgument(string value)

@@ -16,7 +16,19 @@ public abstract class ProjectTest : IDisposable
     protected ProjectTest()
     {
         Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", dataPath);
-        Directory.CreateDirectory(dataPath);
+        Environment.SetEnvironmentVariable("HEADSETS_DIR", Path.Combine(dataPath, "headsets"));
+        Directory.CreateDirectory(Path.Combine(dataPath, "headsets"));
+    }
+
+    /// <summary>Plugs a headset into the adb stand-in: a folder with its state, props and packages.</summary>
+    protected string Headset(string serial, string state = "device", string packages = "com.a.b 1.2.3 12 com.android.vending\n")
+    {
+        var folder = Path.Combine(dataPath, "headsets", serial);
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "props"), "ro.product.model=Quest 3\nro.build.branch=releases-oculus-14.0-v68\nro.vendor.build.version.sdk=32\nro.vros.build.version=68\n");
+        File.WriteAllText(Path.Combine(folder, "packages"), packages);
+        File.WriteAllText(Path.Combine(folder, "state"), state);
+        return folder;
     }
 
     public virtual void Dispose()

@@ -37,6 +37,15 @@ public abstract class SceneTest : ProjectTest
     }
 
     protected string Show(string name) => Run("show " + name);
+
+    /// <summary>Runs frames until the object shows the text, or ten seconds have passed.</summary>
+    protected string ShowWhen(string name, string text, bool present = true)
+    {
+        var shown = Show(name);
+        for (var i = 0; i < 50 && shown.Contains(text) != present; i++)
+            shown = Run("wait 0.2", "show " + name);
+        return shown;
+    }
 }
 
 public class ConsoleTests : SceneTest
