@@ -73,8 +73,8 @@ public class GSheetController : MonoBehaviour
         }
 
         /// <summary>
-        /// Appends every unsent row. Save runs right away, before the append callbacks, so the sent
-        /// flags set by those callbacks are written only by a later save.
+        /// Appends every unsent row. Save runs right away for the rows, and again in each append
+        /// callback for its sent flag.
         /// </summary>
         public static void SendAllPending()
         {
@@ -97,6 +97,7 @@ public class GSheetController : MonoBehaviour
                         // A row is marked sent only on an error-free response; failed rows are
                         // retried on the next call.
                         d.sent = true;
+                        Save();
                     }
                 });
             });

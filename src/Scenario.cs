@@ -228,11 +228,12 @@ public class Scenario : MonoBehaviour
                 }
             );
 
+            // The slot is taken when the download starts, since a report can run after dlIndex has
+            // moved on.
+            var apkSlot = dlIndex;
             yield return DownloadFileRememberPath(savedFileIdentifier, actualPath, downloadUrl, new Progress<float>((progress) =>
             {
-                // The lambda captures dlIndex by reference, so it writes to whatever slot dlIndex
-                // holds when the report runs, not when the download started.
-                downloadProgresses[dlIndex] = progress;
+                downloadProgresses[apkSlot] = progress;
                 downloadingFill.fillAmount = calculateTotalDownloadProgress(downloadProgresses);
             }), (success) =>
             {
@@ -315,11 +316,10 @@ public class Scenario : MonoBehaviour
                         }
                     );
 
+                    var fileSlot = i + dlIndex;
                     yield return DownloadFileRememberPath(savedFileIdentifier, targetFolderpath, downloadUrl, new Progress<float>((progress) =>
                     {
-                        // Both i and dlIndex are captured variables, so the slot is the one they
-                        // hold when the report runs.
-                        downloadProgresses[i + dlIndex] = progress;
+                        downloadProgresses[fileSlot] = progress;
                         downloadingFill.fillAmount = calculateTotalDownloadProgress(downloadProgresses);
                     }), (success) =>
                     {
@@ -328,7 +328,7 @@ public class Scenario : MonoBehaviour
                             apkFilesDownloadSuccess = false;
                             return;
                         }
-                        downloadProgresses[i + dlIndex] = 1;
+                        downloadProgresses[fileSlot] = 1;
                         downloadingFill.fillAmount = calculateTotalDownloadProgress(downloadProgresses);
                     }, targetFilepath);
                     // The flag is shared with the APK and earlier files, so after any earlier

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using UnityStandIn;
 using Xunit;
@@ -38,6 +40,22 @@ public abstract class SceneTest : ProjectTest
 
     protected string Show(string name) => Run("show " + name);
 
+    /// <summary>The first component of the scene, shown or hidden, that matches.</summary>
+    protected static T Find<T>(Func<T, bool> match)
+    {
+        IEnumerable<GameObject> All(IEnumerable<GameObject> objects) => objects.SelectMany(g => new[] { g }.Concat(All(Engine.Children(g))));
+        return All(Engine.Roots).SelectMany(Engine.Components).OfType<T>().First(match);
+    }
+
+    /// <summary>Runs the commands, then frames until the text has been printed, or ten seconds have passed.</summary>
+    protected string RunUntil(string text, params string[] commands)
+    {
+        var printed = Run(commands);
+        for (var i = 0; i < 50 && !printed.Contains(text); i++)
+            printed += Run("wait 0.2");
+        return printed;
+    }
+
     /// <summary>Runs frames until the object shows the text, or ten seconds have passed.</summary>
     protected string ShowWhen(string name, string text, bool present = true)
     {
@@ -65,8 +83,8 @@ public class ConsoleTests : SceneTest
         Run("key Tab");
         Assert.Contains("Password  [input \"\"]  (selected)", Show("LoginPanel"));
 
-        Run("key Return", "wait 0.5");
-        Assert.Contains("LoginError  \"Sign-in failed. Please check your username and password\"", Show("LoginPanel"));
+        Run("key Return");
+        Assert.Contains("LoginError  \"Sign-in failed. Please check your username and password\"", ShowWhen("LoginPanel", "LoginError"));
     }
 
     [Fact]
