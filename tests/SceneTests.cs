@@ -88,7 +88,7 @@ public class ConsoleTests : SceneTest
     }
 
     [Fact]
-    public void TheVersionLabelAndThePyramidAreShownAtStart()
+    public void TheVersionLabelShowsTheVersion()
     {
         Assert.StartsWith("Version  \"Provisioning tool v", Show("Version"));
         Assert.Contains("Provisioning tool v" + Application.version, Show("Version"));
@@ -209,11 +209,14 @@ public class HeadsetPanelTests : SceneTest
     [Fact]
     public void ThePromptClosesWhenItsHeadsetIsDetached()
     {
+        var folder = Headset("SER1");
+        var other = Headset("SER2");
+        ShowWhen("Devices", "SER2");
         Run("call Prompt PromptForDevice {\"deviceId\":\"SER1\"}");
 
-        DeviceScanner.Instance.onDeviceDeattached.Invoke("SER2");
-        Assert.Contains("PromptSerial", Show("Prompt"));
-        DeviceScanner.Instance.onDeviceDeattached.Invoke("SER1");
-        Assert.Contains("no active object named Prompt", Show("Prompt"));
+        Directory.Delete(other, true);
+        Assert.Contains("PromptSerial", ShowWhen("Devices", "SER2", false) + Show("Prompt"));
+        Directory.Delete(folder, true);
+        Assert.Contains("no active object named Prompt", ShowWhen("Prompt", "PromptSerial", false));
     }
 }

@@ -124,7 +124,7 @@ namespace UnityEngine
         }
     }
 
-    public enum KeyCode { None = 0, Tab = 9, Return = 13, KeypadEnter = 271 }
+    public enum KeyCode { Tab = 9, Return = 13, KeypadEnter = 271 }
 
     public static class Input
     {
