@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Text;
 using SimpleJSON;
 using TMPro;
 using UnityEngine;
@@ -79,8 +78,8 @@ public class ROPCLogin : MonoBehaviour
             yield break;
         }
 
-        Config.currentUsername = Convert.ToBase64String(Encoding.UTF8.GetBytes(username));
-        Config.currentPassword = Convert.ToBase64String(Encoding.UTF8.GetBytes(password));
+        Config.currentUsername = Scenario.Base64Encode(username);
+        Config.currentPassword = Scenario.Base64Encode(password);
         container.SetActive(false);
         ConfigUpdater.onConfigLoaded();
     }
