@@ -179,8 +179,7 @@ public static class Operator
                     Engine.RunFor(0.05f);
                 if (task.IsFaulted)
                     throw task.Exception.GetBaseException();
-                var value = task.GetType().IsGenericType ? task.GetType().GetProperty("Result").GetValue(task) : null;
-                Console.Out.WriteLine(value == null && !task.GetType().IsGenericType ? $"{name} done" : $"{name} returned {Format(value)}");
+                Console.Out.WriteLine(returnType.IsGenericType ? $"{name} returned {Format(returnType.GetProperty("Result").GetValue(task))}" : $"{name} done");
                 break;
             default:
                 Console.Out.WriteLine(returnType == typeof(void) ? $"{name} done" : $"{name} returned {Format(result)}");
