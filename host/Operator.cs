@@ -70,7 +70,7 @@ public static class Operator
     static GameObject TryFind(string name) => All(Engine.Roots).FirstOrDefault(g => g.name == name);
 
     /// <summary>The objects under these, depth first; inactive ones too if asked, as a UnityEvent reaches them.</summary>
-    static IEnumerable<GameObject> All(IEnumerable<GameObject> objects, bool inactive = false) =>
+    public static IEnumerable<GameObject> All(IEnumerable<GameObject> objects, bool inactive = false) =>
         objects.Where(g => inactive || g.activeSelf).SelectMany(g => new[] { g }.Concat(All(Engine.Children(g), inactive)));
 
     static void Type(GameObject target, string text)

@@ -12,9 +12,7 @@ public static class Program
 {
     public static void Main()
     {
-        var root = Scene.Build();
-        Engine.Start(typeof(Config).Assembly);
-        root.SetActive(true);
+        Start();
         Console.Out.WriteLine(Operator.Help);
 
         var lines = new BlockingCollection<string>();
@@ -43,5 +41,13 @@ public static class Program
             }
         }
         Engine.Quit();
+    }
+
+    /// <summary>Builds the scene, runs the start-up methods, then activates the scene.</summary>
+    public static void Start()
+    {
+        var root = Scene.Build();
+        Engine.Start(typeof(Config).Assembly);
+        root.SetActive(true);
     }
 }

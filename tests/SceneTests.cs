@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -15,9 +14,7 @@ public abstract class SceneTest : ProjectTest
     protected SceneTest()
     {
         Console.SetOut(TextWriter.Synchronized(output));
-        var root = Scene.Build();
-        Engine.Start(typeof(Config).Assembly);
-        root.SetActive(true);
+        Program.Start();
         Engine.RunFor(0.3f);
     }
 
@@ -41,11 +38,8 @@ public abstract class SceneTest : ProjectTest
     protected string Show(string name) => Run("show " + name);
 
     /// <summary>The first component of the scene, shown or hidden, that matches.</summary>
-    protected static T Find<T>(Func<T, bool> match)
-    {
-        IEnumerable<GameObject> All(IEnumerable<GameObject> objects) => objects.SelectMany(g => new[] { g }.Concat(All(Engine.Children(g))));
-        return All(Engine.Roots).SelectMany(Engine.Components).OfType<T>().First(match);
-    }
+    protected static T Find<T>(Func<T, bool> match) =>
+        Operator.All(Engine.Roots, true).SelectMany(Engine.Components).OfType<T>().First(match);
 
     /// <summary>Runs the commands, then frames until the text has been printed, or ten seconds have passed.</summary>
     protected string RunUntil(string text, params string[] commands)
@@ -98,7 +92,7 @@ public class ConsoleTests : SceneTest
     public void ThePyramidIsLoggedAtStart()
     {
         Engine.Quit();
-        Scene.Build().SetActive(true);
+        Program.Start();
         var log = Run("wait 0.1");
 
         Assert.Contains("                        W\n                       WhW\n", log);

@@ -198,7 +198,7 @@ public class InventorySheetTests : ServicesTest
     void Restart()
     {
         Engine.Quit();
-        Scene.Build().SetActive(true);
+        Program.Start();
     }
 
     [Fact]
