@@ -173,9 +173,9 @@ public class HeadsetPanelTests : SceneTest
         var view = Show("DeviceList");
 
         Assert.Contains("Id  \"SER1\"", view);
-        Assert.Contains("Logs  [ ]\n", view);
+        Assert.Contains("Item10  [ ]\n", view);
         Assert.DoesNotContain("InfoHIDDEN", view);
-        Assert.Contains("Remove  [ ] (disabled)", view);
+        Assert.Contains("Item12  [ ] (disabled)", view);
     }
 
     [Fact]

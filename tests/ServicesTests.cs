@@ -126,6 +126,24 @@ public class ModuleTests : ServicesTest
     }
 
     [Fact]
+    public void ADownloadButtonDownloadsItsModuleAloneWithoutSelectingIt()
+    {
+        SignIn();
+        Run("click ChooseModules");
+        ShowWhen("ModuleList", "Working at height");
+
+        Run("click Download");
+
+        var panels = ShowWhen("ModuleList", "Complete").Split("ModuleTemplate(Clone)");
+        Assert.Contains("Name  \"Fire safety\"", panels[1]);
+        Assert.Contains("Complete", panels[1]);
+        Assert.DoesNotContain("Download", panels[1]);
+        Assert.Contains("Download  [button]", panels[2]);
+        Assert.DoesNotContain("Complete", panels[2]);
+        Assert.Contains("PreinstallCount  \"0 modules selected for pre-install\"", Show("Modules"));
+    }
+
+    [Fact]
     public void AProdRegionDownloadsThroughTheCdnPath()
     {
         File.WriteAllText(Config.configFilePath, "{\"region\":\"prod\"}");

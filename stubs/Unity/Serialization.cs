@@ -147,7 +147,8 @@ namespace UnityStandIn
         }
     }
 
-    /// <summary>Object.Instantiate: clones the subtree, points references inside it at the clones, gives UnityEvents fresh instances.</summary>
+    /// <summary>Object.Instantiate: clones the subtree, points references inside it at the clones, gives UnityEvents
+    /// fresh instances that keep only the listeners on a component, as the scene's own listeners are kept.</summary>
     static class Cloner
     {
         internal static T Instantiate<T>(T original, Transform parent) where T : Object
@@ -187,7 +188,11 @@ namespace UnityStandIn
                 case Object o:
                     return map.TryGetValue(o, out var clone) ? clone : o;
                 case UnityEventBase e:
-                    return Activator.CreateInstance(e.GetType());
+                    var events = (UnityEventBase)Activator.CreateInstance(e.GetType());
+                    foreach (Delegate call in e.Listeners)
+                        if (call.Target is Component target)
+                            events.Listeners.Add(Delegate.CreateDelegate(call.GetType(), CloneValue(target, map), call.Method));
+                    return events;
                 case IList list when Serialization.IsSupported(list.GetType()) || list.GetType().IsGenericType:
                     var copy = list is Array a ? (IList)a.Clone() : (IList)Activator.CreateInstance(list.GetType());
                     for (var i = 0; i < list.Count; i++)
