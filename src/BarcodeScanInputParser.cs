@@ -30,11 +30,11 @@ public class BarcodeScanInputParser : MonoBehaviour
 	{
 		var resetTextScroll = false;
 		// One break fewer than while typing: with 3 accepted lines, two breaks mark a full scan.
-		if (text.Count(x => x == '\n') >= linesToAcceptFromScanner - 1)
+		// -1 turns off picking a line here too, so only the excess newlines are trimmed.
+		if (lineIndexToReadFrom != -1 && text.Count(x => x == '\n') >= linesToAcceptFromScanner - 1)
 		{
 			var splitText = text.Split('\n');
 
-			// lineIndexToReadFrom must index one of the split lines.
 			inputField.text = splitText[lineIndexToReadFrom];
 			resetTextScroll = true;
 		}

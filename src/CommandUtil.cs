@@ -14,7 +14,8 @@ public class CommandUtil
     /// </summary>
     public static int commandExecTimeoutInSec = 120;
 
-    // keeps track of all current processing allowing for App cleanup
+    // keeps track of all current processing allowing for App cleanup; locked, as ExecAsync runs
+    // commands on pool threads
     static HashSet<Process> processes = new HashSet<Process>(); 
 
     // necessitated by ProcessExitHandler, since the MonoBehaviour OnDestroy() event
@@ -36,14 +37,17 @@ public class CommandUtil
     // kills all current processes
     static void KillAllProcesses()
     {
-        // Kill throws if a process has already exited, which would leave the rest of the set
-        // uncleared.
-        foreach (var p in processes)
+        // A process that has already exited is only closed, as Kill would throw for it.
+        lock (processes)
         {
-            p?.Kill();
-            p?.Close();
+            foreach (var p in processes)
+            {
+                if (p != null && !p.HasExited)
+                    p.Kill();
+                p?.Close();
+            }
+            processes.Clear();
         }
-        processes.Clear();
     }
 
     // automatically called by Unity to enable cleanup
@@ -143,9 +147,9 @@ public class CommandUtil
         startInfo.UseShellExecute = false;
         startInfo.WindowStyle = ProcessWindowStyle.Hidden;
         var process = Process.Start(startInfo);
-        // Registered so that shutdown can kill it; the set is not synchronised, though ExecAsync
-        // calls it from pool threads.
-        processes.Add(process);
+        // Registered so that shutdown can kill it.
+        lock (processes)
+            processes.Add(process);
 
         var stopwatch = new Stopwatch();
         stopwatch.Start();
@@ -159,9 +163,11 @@ public class CommandUtil
                 if (stopwatch.ElapsedMilliseconds > commandExecTimeoutInSec * 1000)
                 {
                     output.Add("Timeout error");
-                    // On timeout the process is closed, not killed, so the child may keep running.
+                    // On timeout the process is killed before it is closed and forgotten.
+                    process.Kill();
                     process.Close();
-                    processes.Remove(process);
+                    lock (processes)
+                        processes.Remove(process);
                     return output;
                 }
             }
@@ -169,7 +175,8 @@ public class CommandUtil
 
         process.WaitForExit();
         process.Close();
-        processes.Remove(process);
+        lock (processes)
+            processes.Remove(process);
 
         // remove any empty strings from the output
         output.RemoveAll(s => string.IsNullOrEmpty(s));

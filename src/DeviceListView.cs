@@ -24,11 +24,12 @@ public class DeviceListView : MonoBehaviour
     }
 
     /// <summary>
-    /// Later logs go to a fresh copy, so no single Text grows without limit.
+    /// Later logs go to a fresh, empty copy, so no single Text grows without limit.
     /// </summary>
     void CreateNewLogText()
     {
         logText = Instantiate(logText, logText.transform.parent);
+        logText.text = string.Empty;
         logText.gameObject.SetActive(true);
     }
 

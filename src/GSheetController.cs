@@ -73,14 +73,15 @@ public class GSheetController : MonoBehaviour
         }
 
         /// <summary>
-        /// Appends every unsent row. Save runs right away for the rows, and again in each append
-        /// callback for its sent flag.
+        /// Appends every unsent row that is not already waiting for its append response. Save runs
+        /// right away for the rows, and again in each append callback for its sent flag.
         /// </summary>
         public static void SendAllPending()
         {
-            instance.stored.FindAll(k => !k.sent).ForEach(dd =>
+            instance.stored.FindAll(k => !k.sent && !k.sending).ForEach(dd =>
             {
                 var d = dd;
+                d.sending = true;
                 var valueList = new List<string>();
                 valueList.Add(d.name);
                 valueList.Add(d.assetNumber);
@@ -93,6 +94,7 @@ public class GSheetController : MonoBehaviour
 
                 SpreadsheetManager.Append(new GSTU_Search(associatedSheet, associatedWorksheet), valueRange, response =>
                 {
+                    d.sending = false;
                     if(string.IsNullOrEmpty(response.error)) {
                         // A row is marked sent only on an error-free response; failed rows are
                         // retried on the next call.
@@ -116,6 +118,8 @@ public class GSheetController : MonoBehaviour
             public string timeStamp;
 
             public bool sent;
+
+            [System.NonSerialized] public bool sending;
         }
 
         public List<Data> stored = new List<Data>();

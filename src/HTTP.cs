@@ -79,7 +79,8 @@ public static class HTTP
             }
         }
         yield return www.SendWebRequest();
-        if (www.result == UnityWebRequest.Result.InProgress || www.result == UnityWebRequest.Result.Success)
+        // Without a body there is no download handler to wait for.
+        if ((www.result == UnityWebRequest.Result.InProgress || www.result == UnityWebRequest.Result.Success) && www.downloadHandler != null)
         {
             while (!www.downloadHandler.isDone)
             {
@@ -130,19 +131,23 @@ public static class HTTP
         {
             while (!www.isDone)
             {
-                // Leaves once every byte has arrived, even if isDone is not yet set.
+                if (cancellationToken.IsCancellationRequested)
+                    www.Abort();
+                // Once every byte has arrived, progress is no longer reported and the loop waits
+                // for the request to finish.
                 if (www.downloadProgress == 1f)
                 {
-                    break;
+                    yield return null;
+                    continue;
                 }
                 progress?.Report(www.downloadProgress);
                 yield return null;
             }
         }
         activeRequests.Remove(www);
-        // Anything but status 200 counts as failure and is reported to progress as -1; success
-        // reports 1.
-        if (www.responseCode != 200)
+        // Anything but status 200, or a cancelled download, counts as failure and is reported to
+        // progress as -1; success reports 1.
+        if (www.responseCode != 200 || cancellationToken.IsCancellationRequested)
         {
             Debug.LogError("failed download " + www.responseCode);
             Debug.LogError("status " + www.result);

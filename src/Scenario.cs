@@ -82,7 +82,7 @@ public class Scenario : MonoBehaviour
         }
 
         // When the APKs are not yet on disk, a download starts here only if the item is already
-        // selected.
+        // selected; a reused item no longer shows the complete state of its earlier data.
         if (AreAllApksDownloaded())
         {
             downloadComplete.SetActive(true);
@@ -90,6 +90,8 @@ public class Scenario : MonoBehaviour
         }
         else
         {
+            downloadComplete.SetActive(false);
+            downloadButton.gameObject.SetActive(!isDownloading);
             if (selectToggle.isOn)
             {
                 DownloadApks();
@@ -192,10 +194,12 @@ public class Scenario : MonoBehaviour
 
         foreach (var apkConfig in apks)
         {
-            // An APK without sas gets no entry in the result dictionary.
+            // An APK without sas gets no entry in the result dictionary; its progress slots are
+            // passed over so later indices still line up.
             if (string.IsNullOrEmpty(apkConfig.sas))
             {
                 Debug.LogError("uri invalid");
+                dlIndex += 1 + apkConfig.additionalFiles.Count;
                 continue;
             }
 
@@ -672,7 +676,8 @@ public class Scenario : MonoBehaviour
                 {
                     if (apk.device.ToLower() == x.ToLower())
                     {
-                        if (!File.Exists(Path.Combine(Application.persistentDataPath, "scenarios", "apks", Base64Encode(additionalFile.blobName) ?? "")))
+                        // The same <apks>/<sas>/<blobName>/<fileName> layout that DownloadOrGetApks saves to.
+                        if (!File.Exists(Path.Combine(Application.persistentDataPath, "scenarios", "apks", apk.sas, additionalFile.blobName ?? "", additionalFile.fileName ?? "")))
                         {
                             additionalFilesMissing = true;
                         }
@@ -822,6 +827,7 @@ public class Scenario : MonoBehaviour
 
         // The texture is always loaded from the local file, whether it was just downloaded or
         // already cached.
+        www.Dispose();
         www = UnityWebRequestTexture.GetTexture("file://" + path);
         yield return www.SendWebRequest();
 
@@ -833,6 +839,7 @@ public class Scenario : MonoBehaviour
                 //handle image web request errors
                 Debug.Log(www.error + " " + www.url);
                 System.IO.File.Delete(path);
+                www.Dispose();
                 yield break;
             }
             yield return null;
@@ -956,7 +963,7 @@ public class Scenario : MonoBehaviour
                 $"|packageName={packagName}" +
                 $"|name={name}" +
                 $"|description={description}" +
-                $"|splashImageUrl{splashImageUrl}" +
+                $"|splashImageUrl={splashImageUrl}" +
                 $"|scenarioName={scenarioName}" +
                 $"|scenarioId={scenarioId}" +
                 $"|storeAppVersionName={storeAppVersionName}" +

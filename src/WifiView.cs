@@ -25,7 +25,7 @@ public class WifiView : MonoBehaviour
         container.SetActive(true);
     }
 
-    public void TryConnect()
+    public async void TryConnect()
     {
         // Only possible if TryConnect runs before any PromptConnect has set a headset.
         if(string.IsNullOrEmpty(currentTargetDevice)) { throw new Exception("targetDeviceId cannot be null or empty"); }
@@ -42,11 +42,13 @@ public class WifiView : MonoBehaviour
         this.activeConnectionAttempt = new WifiConnectionAttempt(ssidInput.text, passwordInput.text, currentTargetDevice);
 
         // The broadcast runs off the main thread so the interface keeps responding while the
-        // command executes.
-        Task.Run(async () =>
+        // command executes; its output then goes to the headset's log, and a failure to the
+        // program's log.
+        var output = await Task.Run(async () =>
         {
             return await this.activeConnectionAttempt.AttemptConnect();
         });
+        output.ForEach(deviceView.LogLine);
     }
 
 }

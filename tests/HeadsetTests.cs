@@ -138,7 +138,8 @@ public class HeadsetSceneTests : SceneTest
         for (var i = 0; i < 50 && !File.Exists(Path.Combine(dataPath, "headsets", "SER2", "received")); i++)
             Run("wait 0.2");
 
-        Assert.Contains("LogText(Clone)  \"SER2 ~~~ Setting Wifi ~~~\\r\\n\"", Show("Log"));
+        Assert.Contains("LogText(Clone)  \"SER2 ~~~ Setting Wifi ~~~\\r\\nBroadcasting: Intent { act=com.elnolor.ACTION_WIFI_CONNECT flg=0x400000 (has extras) }\\r\\nBroadcast completed: result=0\\r\\n\"",
+            ShowWhen("Log", "Broadcast completed"));
         Assert.False(File.Exists(Path.Combine(folder, "received")));
         Assert.Equal("{\"broadcast\": \"com.elnolor.ACTION_WIFI_CONNECT\", \"extras\": {\"SSID\": \"My  Net\", \"PASS\": \"p\\\"w $x `y` \\\\\"}}\n",
             File.ReadAllText(Path.Combine(dataPath, "headsets", "SER2", "received")));

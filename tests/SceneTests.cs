@@ -198,6 +198,22 @@ public class HeadsetPanelTests : SceneTest
 
         Run("type PromptInput first\\nSERIAL2\\n");
         Assert.Contains("onSubmitAction gave \"SERIAL2\"", Run("click Submit"));
+
+        JsonUtility.FromJsonOverwrite("{\"lineIndexToReadFrom\":-1}", Find<BarcodeScanInputParser>(p => true));
+        Run("call Prompt PromptForDevice {\"deviceId\":\"SER1\"}", "type PromptInput first\\nSERIAL3\\nthird\\n");
+        Assert.Contains("onSubmitAction gave \"first\\nSERIAL3\\nthird\"", Run("click Submit"));
+    }
+
+    [Fact]
+    public void AFullLogGoesOnInAFreshEmptyText()
+    {
+        var list = Find<DeviceListView>(d => true);
+        for (var i = 1; i <= 201; i++)
+            list.LogLine("line" + i);
+
+        var texts = Show("DeviceList").Split('\n').Where(l => l.Contains("LogText")).ToList();
+        Assert.Equal(2, texts.Count);
+        Assert.EndsWith("\"line201\\r\\n\"", texts[1]);
     }
 
     [Fact]

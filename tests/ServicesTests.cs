@@ -119,8 +119,10 @@ public class ModuleTests : ServicesTest
         var install = window.GetPreInstallApksForDeviceType("Quest").Single();
         Assert.Equal(quest, install.apkPath);
         Assert.Equal(obb, install.additionalFileInfos.Single().downloadedFilepath);
+        Assert.True(module.AreAllAdditionalFilesDownloaded());
         window.DeleteBrokenApk(quest);
         Assert.Empty(window.GetPreInstallApksForDeviceType("quest"));
+        Assert.False(module.AreAllAdditionalFilesDownloaded());
         Assert.False(File.Exists(quest));
         Assert.False(Directory.Exists(Path.Combine(apks, "fire-safety-quest.apk")));
     }
@@ -224,8 +226,8 @@ public class InventorySheetTests : ServicesTest
     {
         var before = Rows();
 
-        RunUntil("Inventory:append -> 200", "call GSheetController Enroll Headset-A AT001 ENR1 Meta Quest3");
-        Run("wait 0.1");
+        RunUntil("Inventory:append -> 200", "call GSheetController Enroll Headset-A AT001 ENR1 Meta Quest3", "call GSheetController Enroll Headset-X AT009 ENRX Meta Quest3");
+        Run("wait 0.5");
         Assert.Contains("\"serialNumber\":\"ENR1\",\"manufacturer\":\"Meta\",\"model\":\"Quest3\"", Stored());
         Assert.Contains("\"sent\":true", Stored());
 
