@@ -135,12 +135,10 @@ public static class HTTP
                     www.Abort();
                 // Once every byte has arrived, progress is no longer reported and the loop waits
                 // for the request to finish.
-                if (www.downloadProgress == 1f)
+                if (www.downloadProgress != 1f)
                 {
-                    yield return null;
-                    continue;
+                    progress?.Report(www.downloadProgress);
                 }
-                progress?.Report(www.downloadProgress);
                 yield return null;
             }
         }
