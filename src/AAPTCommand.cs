@@ -51,11 +51,11 @@ public class AAPTCommand
     public static async Task<PackageInfo> ReadPackageInfoFromAPK(string apkFullPath)
     {
         // Quotes are stripped because the path is re-quoted when building the command.
-        string apkFullPath1 = apkFullPath.Replace("\"", string.Empty);
-        if (string.IsNullOrWhiteSpace(apkFullPath1) || !File.Exists(apkFullPath1))
+        string unquotedPath = apkFullPath.Replace("\"", string.Empty);
+        if (string.IsNullOrWhiteSpace(unquotedPath) || !File.Exists(unquotedPath))
             return null;
 
-        List<string> contents = await AAPTCommand.ExecAsync("aapt dump badging \"" + apkFullPath1 + "\"");
+        List<string> contents = await AAPTCommand.ExecAsync("aapt dump badging \"" + unquotedPath + "\"");
         string markerStr = "package: name='";
         string targetLine = contents.Find((string x) => x.Contains(markerStr));
 

@@ -99,8 +99,8 @@ public class AdbCommand
     /// </summary>
     public static async Task<int> GetCountOfUserAccountAsync(string deviceId)
     {
-        var tmp = await ExecAsync("adb shell dumpsys account", deviceId);
-        var result = tmp.Find(x => x.Contains("Accounts: "));
+        var lines = await ExecAsync("adb shell dumpsys account", deviceId);
+        var result = lines.Find(x => x.Contains("Accounts: "));
         int num = 0;
         try
         {
@@ -230,11 +230,9 @@ public class AdbCommand
 
                 if (string.IsNullOrWhiteSpace(packageInfo.packageName)) continue;
 
-                var appDetailTask = packageInfo;
                 // Runs one dumpsys per package in sequence, so the total time grows with the
                 // number of installed apps.
-                var versionName = await GetPackageVersionName(deviceId, packageInfo.packageName);
-                appDetailTask.versionName = versionName;
+                packageInfo.versionName = await GetPackageVersionName(deviceId, packageInfo.packageName);
 
                 appInfos.Add(packageInfo);
             }
