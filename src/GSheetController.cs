@@ -78,9 +78,8 @@ public class GSheetController : MonoBehaviour
         /// </summary>
         public static void SendAllPending()
         {
-            instance.stored.FindAll(k => !k.sent && !k.sending).ForEach(dd =>
+            instance.stored.FindAll(k => !k.sent && !k.sending).ForEach(d =>
             {
-                var d = dd;
                 d.sending = true;
                 var valueList = new List<string>();
                 valueList.Add(d.name);

@@ -393,17 +393,17 @@ public class ScenarioDisplayWindow : MonoBehaviour
     /// </summary>
     public bool IsWaitingOnDownloads()
     {
-        bool b = false;
+        bool waiting = false;
 
         foreach (var scenario in downloadingScenarios)
         {
             if (Instance.scenariosToInstall.Values.Contains(scenario))
             {
-                b = true;
+                waiting = true;
             }
         }
 
-        return b;
+        return waiting;
     }
 
     /// <summary>

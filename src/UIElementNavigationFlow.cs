@@ -25,33 +25,33 @@ public class UIElementNavigationFlow : MonoBehaviour
     /// </summary>
     public void ForceSelect()
     {
-        var first = (selectables.First() as TMP_InputField);
+        var first = selectables.First() as TMP_InputField;
 
         EventSystem.current.SetSelectedGameObject(first.gameObject);
 
-        var cIndex = first.text.Length;
+        var caretIndex = first.text.Length;
 
-        first.caretPosition = cIndex;
+        first.caretPosition = caretIndex;
 
-        first.selectionAnchorPosition = cIndex;
+        first.selectionAnchorPosition = caretIndex;
 
-        first.selectionFocusPosition = cIndex;
+        first.selectionFocusPosition = caretIndex;
 
         first.Select();
 
         first.ActivateInputField();
     }
 
-    IEnumerator ForceSelectFor(float f)
+    IEnumerator ForceSelectFor(float seconds)
     {
-        var first = (selectables.First() as TMP_InputField);
+        var first = selectables.First() as TMP_InputField;
 
-        while (f > 0 || EventSystem.current.currentSelectedGameObject != first.gameObject)
+        while (seconds > 0 || EventSystem.current.currentSelectedGameObject != first.gameObject)
         {
 
             ForceSelect();
 
-            f -= Mathf.Min(Time.fixedDeltaTime, Time.deltaTime);
+            seconds -= Mathf.Min(Time.fixedDeltaTime, Time.deltaTime);
 
             yield return new WaitForEndOfFrame();
         }
