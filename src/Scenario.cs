@@ -251,11 +251,11 @@ public class Scenario : MonoBehaviour
             //additional files
             List<AdditionalFileInfo> additionalFileInfos = new List<AdditionalFileInfo>();
             bool hasAdditionalFiles = apkConfig.additionalFiles.Count > 0;
-            var additionalFilesZipInfoPath = Path.Combine(installDestination, apkConfig.sas);
+            var additionalFilesFolderpath = Path.Combine(installDestination, apkConfig.sas);
             // The sas value becomes a folder name here. When that folder would fall outside the
             // apks folder, this APK's additional files are skipped, and their progress slots are
             // passed over so later indices still line up.
-            if (hasAdditionalFiles && !IsPathInside(installDestination, additionalFilesZipInfoPath))
+            if (hasAdditionalFiles && !IsPathInside(installDestination, additionalFilesFolderpath))
             {
                 Debug.LogError($"Invalid additional files location for {apkConfig.appName}");
                 apkFilesDownloadSuccess = false;
@@ -267,12 +267,12 @@ public class Scenario : MonoBehaviour
                 var savedAdditionalFilesIdentifier = Scenario.GetSaveIdentifierForApkAdditionalFiles(apkConfig);
                 // When the remembered folder still exists but differs from the new target, it is
                 // deleted with everything in it before the new location is remembered.
-                if (DoesSavedPathExist(additionalFilesZipInfoPath, savedAdditionalFilesIdentifier, isDirectory: true, out var matchesSaved) && !matchesSaved)
+                if (DoesSavedPathExist(additionalFilesFolderpath, savedAdditionalFilesIdentifier, isDirectory: true, out var matchesSaved) && !matchesSaved)
                 {
                     //different directory that the target, so delete the old one
                     Directory.Delete(PlayerPrefs.GetString(savedAdditionalFilesIdentifier), true);
                 }
-                PlayerPrefs.SetString(savedAdditionalFilesIdentifier, additionalFilesZipInfoPath);
+                PlayerPrefs.SetString(savedAdditionalFilesIdentifier, additionalFilesFolderpath);
                 PlayerPrefs.Save();
                 for (int i = 0; i < apkConfig.additionalFiles.Count; i++)
                 {
@@ -281,18 +281,18 @@ public class Scenario : MonoBehaviour
                     // "<apk path>/0". Reordering the list therefore changes which key a file uses.
                     savedFileIdentifier = Path.Combine(actualPath, i + "");
                     //figure out the right place to download this file
-                    var targetFilepath = Path.Combine(additionalFilesZipInfoPath, additionalFile.blobName ?? "");
+                    var targetFolderpath = Path.Combine(additionalFilesFolderpath, additionalFile.blobName ?? "");
                     // Layout is <apks>/<sas>/<blobName>/<fileName>, with <fileName>.adfcfg beside
                     // the file.
-                    var targetFolderpath = Path.Combine(targetFilepath, additionalFile.fileName ?? "");
+                    var targetFilepath = Path.Combine(targetFolderpath, additionalFile.fileName ?? "");
                     //additional file config points to the original file used to move it to the right place, in case the apk needs to be uninstalled
-                    var additionalFileConfigFilepath = Path.Combine(targetFilepath, additionalFile.fileName + ".adfcfg");
+                    var additionalFileConfigFilepath = Path.Combine(targetFolderpath, additionalFile.fileName + ".adfcfg");
                     // The blob folder may equal the base folder, which happens when blobName is
                     // null or empty and IsPathInside would reject it. The file and its .adfcfg
                     // must still lie strictly below the base.
-                    if (!(targetFilepath == additionalFilesZipInfoPath || IsPathInside(additionalFilesZipInfoPath, targetFilepath))
-                        || !IsPathInside(additionalFilesZipInfoPath, targetFolderpath)
-                        || !IsPathInside(additionalFilesZipInfoPath, additionalFileConfigFilepath))
+                    if (!(targetFolderpath == additionalFilesFolderpath || IsPathInside(additionalFilesFolderpath, targetFolderpath))
+                        || !IsPathInside(additionalFilesFolderpath, targetFilepath)
+                        || !IsPathInside(additionalFilesFolderpath, additionalFileConfigFilepath))
                     {
                         Debug.LogError($"Invalid additional file location for {apkConfig.appName}");
                         apkFilesDownloadSuccess = false;
@@ -321,7 +321,7 @@ public class Scenario : MonoBehaviour
                     );
 
                     var fileSlot = i + dlIndex;
-                    yield return DownloadFileRememberPath(savedFileIdentifier, targetFolderpath, downloadUrl, new Progress<float>((progress) =>
+                    yield return DownloadFileRememberPath(savedFileIdentifier, targetFilepath, downloadUrl, new Progress<float>((progress) =>
                     {
                         downloadProgresses[fileSlot] = progress;
                         downloadingFill.fillAmount = calculateTotalDownloadProgress(downloadProgresses);
@@ -334,12 +334,12 @@ public class Scenario : MonoBehaviour
                         }
                         downloadProgresses[fileSlot] = 1;
                         downloadingFill.fillAmount = calculateTotalDownloadProgress(downloadProgresses);
-                    }, targetFilepath);
+                    }, targetFolderpath);
                     // The flag is shared with the APK and earlier files, so after any earlier
                     // failure later files get no .adfcfg and no entry in the list.
                     if (apkFilesDownloadSuccess)
                     {
-                        AdditionalFileInfo fileInfo = new AdditionalFileInfo(targetFolderpath, additionalFileConfig);
+                        AdditionalFileInfo fileInfo = new AdditionalFileInfo(targetFilepath, additionalFileConfig);
 
                         //save a .cfg in the folder to tell the user where to return this if the apk is uninstalled
                         File.WriteAllText(additionalFileConfigFilepath, JsonUtility.ToJson(additionalFileConfig));
@@ -779,8 +779,7 @@ public class Scenario : MonoBehaviour
         Texture2D remoteTexture = null;
 
         var www = UnityWebRequest.Get(url);
-        var sub = SystemConfig.current.subscriptionKey;
-        www.SetRequestHeader("Ocp-Apim-Subscription-Key", sub);
+        www.SetRequestHeader("Ocp-Apim-Subscription-Key", SystemConfig.current.subscriptionKey);
         www.SetRequestHeader("Authorization", access_token);
 
         if (!System.IO.File.Exists(path))
