@@ -15,8 +15,8 @@ public static class EnterpriseAPI
         Action<Dictionary<string, string>> onComplete)
     {
         var accessToken = "";
-        // The null-coalescing default leaves the token empty if the callback never runs, which
-        // still yields a "Bearer " header.
+        // The empty default stays if the callback never runs, which still yields a "Bearer "
+        // header.
         yield return ROPCLogin.GetAccessToken(username, password, t => accessToken = t, true);
 
         var headers = new Dictionary<string, string>

@@ -13,8 +13,7 @@ public class PrefixPyramidLogger : MonoBehaviour
         {
             // Leading spaces shrink by one per row, so each row's middle letter lands in the same
             // column, giving a centred pyramid.
-            string temp = new string(' ', input.Length - i);
-            output += temp;
+            output += new string(' ', input.Length - i);
             output = output + input.Substring(0, i + 1);
             if(i != 0){
                 // Row i mirrors the first i letters after the prefix. For example, row 2 reads
