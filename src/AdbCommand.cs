@@ -290,9 +290,9 @@ public class AdbCommand
 
     public static async Task<List<string>> PushFiles(string deviceId, string file, string destination)
     {
-        var cmd = await AdbCommand.ExecAsync($"adb push {file} {destination}", deviceId);
-        Debug.Log(string.Join(" ", cmd.ToArray()));
-        return cmd;
+        var output = await AdbCommand.ExecAsync($"adb push {file} {destination}", deviceId);
+        Debug.Log(string.Join(" ", output.ToArray()));
+        return output;
     }
 
     public static async Task GrantPermission(string deviceId, string packageName, string permission)

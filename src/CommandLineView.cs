@@ -9,12 +9,12 @@ public class CommandLineView : MonoBehaviour
 
     void OnEnable()
     {
-        inputField.onEndEdit.AddListener(OnInputFieldValueChanged);
+        inputField.onEndEdit.AddListener(OnInputFieldEndEdit);
     }
 
     void OnDisable()
     {
-        inputField.onEndEdit.RemoveListener(OnInputFieldValueChanged);
+        inputField.onEndEdit.RemoveListener(OnInputFieldEndEdit);
     }
 
 
@@ -22,7 +22,7 @@ public class CommandLineView : MonoBehaviour
     /// Commands are sent by prefix: "adb" and "aapt" go to their own runners, and anything else
     /// runs as a shell command. Blank input is ignored.
     /// </summary>
-    void OnInputFieldValueChanged(string value)
+    void OnInputFieldEndEdit(string value)
     {
         if (string.IsNullOrWhiteSpace(value))
             return;

@@ -55,16 +55,16 @@ public class DeviceListView : MonoBehaviour
     /// <summary>
     /// Expects "id|..." text and reruns Setup only for views whose model is still "Unknown".
     /// </summary>
-    public void DeviceUpdate(string parts)
+    public void DeviceUpdate(string idAndState)
     {
-        var token = parts.Split('|');
+        var parts = idAndState.Split('|');
 
-        if (managedDeviceViews.ContainsKey(token[0]))
+        if (managedDeviceViews.ContainsKey(parts[0]))
         {
-            var view = managedDeviceViews[token[0]];
+            var view = managedDeviceViews[parts[0]];
             if (view.model == "Unknown")
             {
-                view.Setup(token[0]);
+                view.Setup(parts[0]);
             }
         }
     }

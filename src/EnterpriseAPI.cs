@@ -33,9 +33,9 @@ public static class EnterpriseAPI
         onComplete(headers);
     }
 
-    public static IEnumerator DeleteDevice(string serialNumber, Action<UnityWebRequest> onRegisterResult)
+    public static IEnumerator DeleteDevice(string serialNumber, Action<UnityWebRequest> onDeleteResult)
     {
-        var registerDeviceUrl = $"{SystemConfig.current.managerDomainUrl}/mdm/devices";
+        var deleteDeviceUrl = $"{SystemConfig.current.managerDomainUrl}/mdm/devices";
         Dictionary<string, string> headers = null;
         // Headers are fetched fresh for every request, so each call signs in again with the stored
         // credentials.
@@ -59,8 +59,8 @@ public static class EnterpriseAPI
             data = System.Text.Encoding.UTF8.GetBytes(deviceDeleteRequestJson)
         };
         UnityWebRequest uwr = null;
-        yield return HTTP.Delete(registerDeviceUrl, postData, headers, u => uwr = u);
-        onRegisterResult(uwr);
+        yield return HTTP.Delete(deleteDeviceUrl, postData, headers, u => uwr = u);
+        onDeleteResult(uwr);
     }
 
     public static IEnumerator RegisterDevice(DeviceInfo deviceInfo, Action<UnityWebRequest, DeviceRegisterResponse> onRegisterResult)

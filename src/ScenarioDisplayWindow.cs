@@ -192,14 +192,14 @@ public class ScenarioDisplayWindow : MonoBehaviour
         // The organisation code comes from the token claims and is sent as a header with the
         // module request.
         var claims = JwtDecoder.Decode(accessToken);
-        var orgId = (string)claims["extension_OrgCode"];
+        var orgCode = (string)claims["extension_OrgCode"];
 
 
         var getScenariosUrl = SystemConfig.current.managerDomainUrl + "/api/module/all-for-headsets";
         Dictionary<string, string> getScenariosHeaders = new Dictionary<string, string>();
         getScenariosHeaders.Add("Ocp-Apim-Subscription-Key", SystemConfig.current.subscriptionKey);
         getScenariosHeaders.Add("Authorization", "Bearer " + accessToken);
-        getScenariosHeaders.Add("x-ent-org-code", orgId);
+        getScenariosHeaders.Add("x-ent-org-code", orgCode);
 
         yield return HTTP.Get(getScenariosUrl, getScenariosHeaders, (response) =>
         {

@@ -204,7 +204,7 @@ public class DeviceManagementTests : ServicesTest
         var again = RunUntil("RegisterDevice finished", "call EnterpriseAPI RegisterDevice {\"SerialNumber\":\"REG1\"}");
         Assert.Contains("{\"validationFailedInfo\":{\"REG1\":\"Device REG1 is already registered\"},\"devices\":[]", again);
         Assert.Matches("onGenerateToken gave \"dt_[0-9a-f]{24}\"", RunUntil("GenerateDeviceToken finished", "call EnterpriseAPI GenerateDeviceToken REG1"));
-        Assert.Contains("onRegisterResult gave 200 Success  {\"deleted\":[\"REG1\"]}", RunUntil("DeleteDevice finished", "call EnterpriseAPI DeleteDevice REG1"));
+        Assert.Contains("onDeleteResult gave 200 Success  {\"deleted\":[\"REG1\"]}", RunUntil("DeleteDevice finished", "call EnterpriseAPI DeleteDevice REG1"));
         var noToken = RunUntil("GenerateDeviceToken finished", "call EnterpriseAPI GenerateDeviceToken REG1");
         Assert.Contains("Error: Unable to generate devicetoken for REG1", noToken);
         Assert.Contains("onGenerateToken gave \"\"", noToken);
