@@ -57,7 +57,7 @@ public class AAPTCommand
 
         List<string> contents = await AAPTCommand.ExecAsync("aapt dump badging \"" + unquotedPath + "\"");
         string markerStr = "package: name='";
-        string targetLine = contents.Find((string x) => x.Contains(markerStr));
+        string targetLine = contents.Find(x => x.Contains(markerStr));
 
         // No line with the marker means the output is not a package dump.
         if (targetLine == null)

@@ -7,9 +7,8 @@ public class PrefixPyramidLogger : MonoBehaviour
     void Start()
     {
         string input = "WhyDidIDecideToLearnC++?";
-        int length = input.Length;
         string output = string.Empty;
-        for(int i = 0; i < length; i++)
+        for(int i = 0; i < input.Length; i++)
         {
             // Leading spaces shrink by one per row, so each row's middle letter lands in the same
             // column, giving a centred pyramid.

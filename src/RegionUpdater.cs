@@ -10,9 +10,8 @@ public class RegionUpdater : MonoBehaviour
     /// </summary>
     public void UpdateRegion(Region newDefault)
     {
-        string newDefaultToString = newDefault.ToString().ToLower();
         // Saved right away, so the region survives a crash before Unity's usual save at quit.
-        PlayerPrefs.SetString(REGION_PREF, newDefaultToString);
+        PlayerPrefs.SetString(REGION_PREF, newDefault.ToString().ToLower());
         PlayerPrefs.Save();
     }
 
@@ -20,8 +19,7 @@ public class RegionUpdater : MonoBehaviour
     {
         // Dropdown indexes follow enum order: 0 is US and 1 is AU, so reordering either one
         // changes the mapping.
-        var region = (Region)newDefault;
-        UpdateRegion(region);
+        UpdateRegion((Region)newDefault);
     }
 
     /// <summary>
