@@ -247,8 +247,8 @@ public class AdbCommand
 
     public static async Task<string> GetVersionCode(string deviceId, string packageName)
     {
-        var packageInfo = await AdbCommand.ExecAsync($"adb shell dumpsys package {packageName}", deviceId);
-        var versionInfo = packageInfo.Find(x => x.Contains("versionCode="));
+        var lines = await AdbCommand.ExecAsync($"adb shell dumpsys package {packageName}", deviceId);
+        var versionInfo = lines.Find(x => x.Contains("versionCode="));
         if (string.IsNullOrWhiteSpace(versionInfo)) return null;
         int startInd = versionInfo.IndexOf("versionCode=");
         if (startInd < 0) return null;
@@ -259,8 +259,8 @@ public class AdbCommand
 
     public static async Task<string> GetPackageVersionName(string deviceId, string packageName)
     {
-        var packageInfo = await AdbCommand.ExecAsync($"adb shell dumpsys package {packageName}", deviceId);
-        var versionInfo = packageInfo.Find(x => x.Contains("versionName="));
+        var lines = await AdbCommand.ExecAsync($"adb shell dumpsys package {packageName}", deviceId);
+        var versionInfo = lines.Find(x => x.Contains("versionName="));
         if (string.IsNullOrWhiteSpace(versionInfo)) return null;
         int startInd = versionInfo.IndexOf("versionName=");
         if (startInd < 0) return null;
@@ -274,8 +274,8 @@ public class AdbCommand
     /// </summary>
     public static async Task<bool> IsPackageInstalled(string deviceId, string packageName)
     {
-        var packageInfo = await AdbCommand.GetPackageVersionName(deviceId, packageName);
-        return !string.IsNullOrWhiteSpace(packageInfo);
+        var versionName = await AdbCommand.GetPackageVersionName(deviceId, packageName);
+        return !string.IsNullOrWhiteSpace(versionName);
     }
 
     public static async Task StartService(string deviceId, string packageName, string param)

@@ -349,10 +349,10 @@ public class Scenario : MonoBehaviour
                 dlIndex += apkConfig.additionalFiles.Count;
             }
             var scenarioConfig = GetScenarioConfigForApk(apkConfig);
-            var apkConfigInfo = new ApkInstallInfo(actualPath, apkConfig, additionalFileInfos, scenarioConfig);
+            var apkInstallInfo = new ApkInstallInfo(actualPath, apkConfig, additionalFileInfos, scenarioConfig);
 
             // Dictionary.Add throws if two APKs resolve to the same path.
-            downloadedApks.Add(actualPath, apkConfigInfo);
+            downloadedApks.Add(actualPath, apkInstallInfo);
         }
 
         // Only APK files decide the shown state. Failed additional files do not turn it to failed.
